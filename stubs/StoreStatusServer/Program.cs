@@ -49,8 +49,9 @@ app.MapPost("/api/v1/clients/heartbeat", (HttpRequest request, JsonObject body) 
         var device = Device(request);
         if (device == null) return Results.Unauthorized();
         foreach (var field in new[] { "version", "os_name", "architecture" }) device[field] = body[field]?.DeepClone();
-        device["last_seen"] = DateTimeOffset.Now.ToString("o");
-        return Results.Json(new { result = "ok", last_seen = device["last_seen"]!.GetValue<string>() });
+        var now = DateTimeOffset.Now.ToString("o");
+        device["last_seen"] = now;
+        return Results.Json(new { result = "ok", last_seen = now });
     }
 });
 
